@@ -204,7 +204,6 @@ namespace UnityEngine
         public static void Frame(float seconds)
         {
             Time.frameCount++;
-            Time.deltaTime = seconds;
             Time.unscaledTime += seconds;
             foreach (MonoBehaviour behaviour in Object.Live.OfType<MonoBehaviour>().ToArray())
                 if (behaviour != null && behaviour.isActiveAndEnabled) behaviour.Call("Update");
@@ -214,7 +213,6 @@ namespace UnityEngine
     public static class Time
     {
         public static int frameCount { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
     }
 
@@ -225,7 +223,6 @@ namespace UnityEngine
         public static Vector2 one => new(1f, 1f);
         public float sqrMagnitude => x * x + y * y;
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3(float x, float y, float z)
@@ -239,7 +236,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Bounds(Vector3 center, Vector3 size)
@@ -362,9 +358,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 }
 
