@@ -19,5 +19,10 @@ public class ClawlineTests
         data.TakeSilk(2);
         data.TakeSilk(2);
         Assert.Equal(5, data.silk);
+        // A cost in a later frame is not the dash's.
+        _ = config.CanHarpoonDash;
+        Host.Frames(.05f);
+        data.TakeSilk(2);
+        Assert.Equal(3, data.silk);
     }
 }

@@ -1,8 +1,8 @@
 /*
  * Skips one silk deduction after the harpoon dash's availability is read, linking two Harmony
- * prefixes through one shared static flag. Reading CanHarpoonDash sets the flag. The next TakeSilk
- * call clears it and returns false, so the original deduction never runs. Only that skipped call
- * clears the flag, so whichever TakeSilk comes first after a read is skipped.
+ * prefixes through one shared static flag. Reading CanHarpoonDash sets the flag and notes the frame.
+ * The next TakeSilk call in that same frame clears it and returns false, so the original deduction
+ * never runs. A TakeSilk in a later frame is not the dash's, so its cost is taken.
  */
 using BepInEx;
 using BepInEx.Logging;
@@ -15,6 +15,7 @@ public class ClawlineNoCostSilk : BaseUnityPlugin
 {
     // Global flag to track state
     private static bool _isHarpoonActive = false;
+    private static int _harpoonCheckFrame;
 
     // Helper reference for logging output
     internal static ManualLogSource LoggerStatic;
@@ -39,6 +40,7 @@ public class ClawlineNoCostSilk : BaseUnityPlugin
     {
         // Set the flag to true whenever the game reads the status
         _isHarpoonActive = true;
+        _harpoonCheckFrame = Time.frameCount;
     }
 
     /* ====================================================================
@@ -51,12 +53,12 @@ public class ClawlineNoCostSilk : BaseUnityPlugin
     {
         // Several reads before one deduction still skip only one, since the flag is a bool, not a
         // count.
-        if (_isHarpoonActive)
+        if (_isHarpoonActive && _harpoonCheckFrame == Time.frameCount)
         {
             // Reset tracking state immediately
             _isHarpoonActive = false;
 
-            // Block the execution of TakeSilk if the harpoon was just checked
+            // Block the execution of TakeSilk if the harpoon was checked in this frame
             return false; 
         }
 
